@@ -148,8 +148,7 @@ namespace LocksmithService
 
                 //Grant permissions
                 ServiceAuthorizationBehavior authBehavior = serviceHost2.Description.Behaviors.Find<ServiceAuthorizationBehavior>();
-                var audAuthorizationManager = new AuthorizationManager();
-                authBehavior.ServiceAuthorizationManager = audAuthorizationManager;
+                authBehavior.ServiceAuthorizationManager = new AuthorizationManager();
                 authBehavior.PrincipalPermissionMode = PrincipalPermissionMode.UseWindowsGroups;
 
                 // Check to see if the operation behavior was already added
