@@ -132,7 +132,7 @@ namespace LocksmithService
                 var moduleConnection = string.Empty;
                 if (appSection.Settings != null)
                 {
-                    DataObjects.DBInstaller.BuildConnectionString(dbHostName, "MIVITEC", dbInstanceName, out masterConnection, out moduleConnection);
+                    DBInstaller.BuildConnectionString(dbHostName, "MIVITEC", dbInstanceName, out masterConnection, out moduleConnection);
                     appSection.Settings["dbConnection"].Value = moduleConnection;
                     appSection.Settings["dbMasterConnection"].Value = masterConnection;
                 }
@@ -176,7 +176,7 @@ namespace LocksmithService
         /// </summary>
         /// <param name="savedState"></param>
         /// <remarks>You can use the Rollback to delete any event logs if the Commit fails</remarks>
-        public override void Rollback(System.Collections.IDictionary savedState)
+        public override void Rollback(IDictionary savedState)
         {
             try
             {
@@ -216,7 +216,7 @@ namespace LocksmithService
         private void InitializeDatabase()
         {
             var serverMachineName = string.Empty;
-            DataObjects.DBInstaller.InstallCleanDB(dbHostName, userAccountName, "MIVITEC", dbInstanceName, eventLogSourceName, DB_SCHEMA_VERSION, DB_OWNER, out serverMachineName);
+            DBInstaller.InstallCleanDB(dbHostName, userAccountName, "MIVITEC", dbInstanceName, eventLogSourceName, DB_SCHEMA_VERSION, DB_OWNER, out serverMachineName);
             EventLog.WriteEntry(eventLogSourceName, $"Database initialized: {serverMachineName}", EventLogEntryType.Information);
         }
 
@@ -224,7 +224,7 @@ namespace LocksmithService
         {
             try
             {
-                DataObjects.DBInstaller.DropDB("MIVITEC", dbConnectionString);
+                DBInstaller.DropDB("MIVITEC", dbConnectionString);
             }
             catch (Exception ex)
             {
